@@ -35,6 +35,44 @@ namespace Tests
             return new[] { alice, bob };
         }
 
+        internal static Func<float, int, float> Tone(double hz)
+        {
+            return (time, channel) => 0.05f * (float)Math.Sin(2 * Math.PI * hz * time);
+        }
+
+        /// <summary>
+        /// The amplitude at one frequency over the last half second heard.
+        /// </summary>
+        internal static double Level(List<float> heard, double hz)
+        {
+            double re = 0, im = 0;
+            for (int i = heard.Count - 8000; i < heard.Count; i++)
+            {
+                re += heard[i] * Math.Cos(2 * Math.PI * hz * i / Game.HearingRate);
+                im += heard[i] * Math.Sin(2 * Math.PI * hz * i / Game.HearingRate);
+            }
+            return 2 * Math.Sqrt(re * re + im * im) / 8000;
+        }
+
+        internal static List<AudioSource> Speakers(Game game)
+        {
+            List<AudioSource> found = new List<AudioSource>();
+            foreach (UnityEngine.Object item in game.engine.objects)
+                if (item is AudioSource)
+                    found.Add((AudioSource)item);
+            return found;
+        }
+
+        /// <summary>
+        /// Alice talks with the sound on her microphone for the given time.
+        /// </summary>
+        internal static void Talk(Game alice, Game bob, Func<float, int, float> sound, float seconds)
+        {
+            alice.engine.microphones[0].sound = sound;
+            alice.engine.keys.Add(KeyCode.V);
+            Game.Run(seconds, alice, bob);
+        }
+
         [Fact]
         public void StartWritesEverySettingAndKeepsTheStoredOne()
         {
@@ -69,6 +107,78 @@ namespace Tests
             Assert.Contains("Perfect Proximity Voice 0.2.5 initialized", log);
             Assert.DoesNotContain("not found", log);
             Assert.DoesNotContain("Could not decode", log);
+        }
+
+        [Fact]
+        public void BobHearsAliceTalkAndAliceHearsNothingOfHerself()
+        {
+            Game[] pair = Pair();
+            Talk(pair[0], pair[1], Tone(440), 1.5f);
+            Assert.True(Level(pair[1].heard, 440) > 0.1);
+            Assert.True(Level(pair[1].heard, 660) < 0.01);
+            Assert.All(pair[0].heard, sample => Assert.Equal(0f, sample));
+            Assert.Single(pair[0].engine.recordings);
+            pair[0].engine.keys.Clear();
+            Game.Run(0.1f, pair);
+            Assert.Empty(pair[0].engine.recordings);
+        }
+
+        [Fact]
+        public void MicrophoneChannelPicksOneChannelOrMixesAll()
+        {
+            Func<float, int, float> sound = (time, channel) => Tone(channel == 0 ? 440 : 660)(time, channel);
+            foreach (int setting in new[] { 2, 0 })
+            {
+                Game[] pair = Pair("", "[Voice]\nMicrophoneChannel = " + setting + "\n");
+                pair[0].engine.microphones[0] = new MicrophoneDevice { name = "Interface", channels = 2 };
+                Talk(pair[0], pair[1], sound, 1.5f);
+                Assert.True(Level(pair[1].heard, 660) > 0.1);
+                Assert.Equal(setting == 0, Level(pair[1].heard, 440) > 0.1);
+            }
+        }
+
+        [Fact]
+        public void FarSendersAndMalformedPacketsAreDropped()
+        {
+            foreach (float distance in new[] { 26.5f, 27.5f })
+            {
+                Game[] pair = Pair();
+                pair[1].player.transform.position = new Vector3(distance, 0f, 0f);
+                Talk(pair[0], pair[1], Tone(440), 1f);
+                Assert.Equal(distance < 27f, Speakers(pair[1]).Count == 1);
+                Assert.Equal(distance < 27f, Level(pair[1].heard, 440) > 0.1);
+            }
+            Game[] clients = Pair();
+            foreach (int tokenLength in new[] { 31, 32 })
+            {
+                foreach (int count in new[] { 1599, 1600 })
+                {
+                    ZPackage packet = new ZPackage();
+                    packet.Write(new string('a', tokenLength));
+                    packet.Write(0f);
+                    packet.Write(0f);
+                    packet.Write(0f);
+                    packet.Write(count);
+                    packet.Write(new byte[count]);
+                    clients[0].rpc.InvokeRoutedRPC(0L, "PPV_Audio_018", packet);
+                    Game.Run(0.1f, clients);
+                    Assert.Equal(tokenLength == 32 && count == 1600, Speakers(clients[1]).Count == 1);
+                }
+            }
+        }
+
+        [Fact]
+        public void SpeakerVolumeFollowsSettingsAndFallsSilentAfterTalk()
+        {
+            Game[] pair = Pair("[Voice]\nVolume = 0.5\nIndividualVolumes = 1001=150\n");
+            Talk(pair[0], pair[1], Tone(440), 1f);
+            AudioSource speaker = Speakers(pair[1])[0];
+            Assert.Equal(0.75f, speaker.volume);
+            pair[0].engine.keys.Clear();
+            Game.Run(1.3f, pair);
+            Assert.Equal(0.75f, speaker.volume);
+            Game.Run(0.3f, pair);
+            Assert.Equal(0f, speaker.volume);
         }
     }
 }
