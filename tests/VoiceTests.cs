@@ -180,5 +180,67 @@ namespace Tests
             Game.Run(0.3f, pair);
             Assert.Equal(0f, speaker.volume);
         }
+
+        [Fact]
+        public void WallsAndDoorsBetweenMuffleTheVoice()
+        {
+            // Each case: Bob's config, the colliders between them, then the gain and cutoff heard.
+            (string config, string[] colliders, float gain, float cutoff)[] cases =
+            {
+                ("", new[] { "stone_wall_4x2" }, 0.58f, 2200f),
+                ("", new[] { "wood_door/Collider" }, 0.42f, 1500f),
+                ("", new[] { "stone_wall_4x2", "stone_wall_4x2" }, 0.58f * 0.72f, 2200f * 0.72f),
+                ("", new[] { "Pine_tree", "trigger:stone_wall_4x2", "layer2:stone_wall_4x2" }, 1f, 22000f),
+                ("[Audio]\nObstructionEnabled = false\n", new[] { "stone_wall_4x2" }, 1f, 22000f)
+            };
+            foreach ((string config, string[] colliders, float gain, float cutoff) in cases)
+            {
+                Game[] pair = Pair(config);
+                for (int i = 0; i < colliders.Length; i++)
+                {
+                    string[] names = colliders[i].Split('/');
+                    Transform parent = names.Length > 1 ? new GameObject(names[0]).transform : null;
+                    BoxCollider box = pair[1].AddCollider(names[names.Length - 1].Split(':')[^1],
+                        new Vector3(3f + 2f * i, 1f, 0f), new Vector3(0.5f, 3f, 4f), parent);
+                    box.isTrigger = colliders[i].StartsWith("trigger:");
+                    box.gameObject.layer = colliders[i].StartsWith("layer2:") ? 2 : 0;
+                }
+                Talk(pair[0], pair[1], Tone(440), 1f);
+                AudioSource speaker = Speakers(pair[1])[0];
+                AudioLowPassFilter filter = speaker.GetComponent<AudioLowPassFilter>();
+                Assert.Equal(gain, speaker.volume, 3);
+                Assert.Equal(gain < 1f, filter.enabled);
+                if (gain < 1f)
+                    Assert.Equal(cutoff, filter.cutoffFrequency, 1);
+            }
+        }
+
+        [Fact]
+        public void DungeonsAddReverbToIncomingVoices()
+        {
+            string tuned = "[Audio]\nDungeonReverbLevel = -20000\nDungeonReverbDecay = 2.5\n";
+            (string config, string environment, float height, bool reverb)[] cases =
+            {
+                (tuned, "Crypt", 0f, true),
+                ("", "Meadows", 3001f, true),
+                ("", "Meadows", 0f, false),
+                ("[Audio]\nDungeonReverb = false\n", "Crypt", 0f, false)
+            };
+            foreach ((string config, string environment, float height, bool reverb) in cases)
+            {
+                Game[] pair = Pair(config);
+                pair[1].environment.m_currentEnv.m_name = environment;
+                pair[0].player.transform.position = new Vector3(0f, height, 0f);
+                pair[1].player.transform.position = new Vector3(10f, height, 0f);
+                Talk(pair[0], pair[1], Tone(440), 1.5f);
+                AudioReverbFilter filter = Speakers(pair[1])[0].GetComponent<AudioReverbFilter>();
+                Assert.Equal(reverb, filter.enabled);
+                if (config == tuned)
+                {
+                    Assert.Equal(-10000f, filter.reverbLevel);
+                    Assert.Equal(2.5f, filter.decayTime);
+                }
+            }
+        }
     }
 }
