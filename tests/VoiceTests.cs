@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using Example;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -60,6 +61,15 @@ namespace Tests
             foreach (UnityEngine.Object item in game.engine.objects)
                 if (item is AudioSource)
                     found.Add((AudioSource)item);
+            return found;
+        }
+
+        internal static List<GuiCall> Drawn(Game game, string what)
+        {
+            List<GuiCall> found = new List<GuiCall>();
+            foreach (GuiCall call in game.engine.drawn)
+                if (call.what == what)
+                    found.Add(call);
             return found;
         }
 
@@ -241,6 +251,74 @@ namespace Tests
                     Assert.Equal(2.5f, filter.decayTime);
                 }
             }
+        }
+
+        [Fact]
+        public void PlayerListGetsAVolumeSliderForEachOtherPlayer()
+        {
+            Game[] pair = Pair("[Voice]\nVolume = 0.5\n");
+            Game bob = pair[1];
+            bob.OpenPlayerList(true);
+            Game.Run(0.1f, pair);
+            List<Slider> copies = new List<Slider>();
+            foreach (UnityEngine.Object item in bob.engine.objects)
+                if (item is Slider && item.name.StartsWith("PPV_PlayerVolume_"))
+                    copies.Add((Slider)item);
+            Slider copy = Assert.Single(copies);
+            Assert.Equal("PPV_PlayerVolume_1001", copy.name);
+            Assert.Equal("PerfectProximityVoice_PlayerControls", copy.transform.parent.name);
+            Assert.True(copy.gameObject.activeInHierarchy);
+            Assert.Equal(1f, copy.value);
+            Assert.False(copy.handleRect.GetComponent<Image>().enabled);
+            Assert.True(bob.settingsSlider.handleRect.GetComponent<Image>().enabled);
+            bob.settingsSlider.value = 0.3f;
+            Assert.Equal(0.3f, bob.settingsValue);
+            List<string> labels = new List<string>();
+            foreach (GuiCall call in Drawn(bob, "Label"))
+                labels.Add(call.text);
+            Assert.Equal(new[] { "Голос", "100%" }, labels);
+            foreach (UnityEngine.Object item in bob.engine.objects)
+                if (item is Text && ((Text)item).text == "Alice")
+                    Assert.Same(bob.font, ((Text)item).font);
+
+            copy.value = 1.5f;
+            Assert.Contains("IndividualVolumes = 1001=150", bob.ConfigText());
+            Talk(pair[0], bob, Tone(440), 1f);
+            Assert.Equal(0.75f, Speakers(bob)[0].volume);
+            bob.OpenPlayerList(false);
+            Game.Run(0.1f, pair);
+            Assert.False(copy.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void WithoutAGameSliderTheDrawnSliderFollowsTheMouse()
+        {
+            Game[] pair = Pair();
+            Game bob = pair[1];
+            UnityEngine.Object.Destroy(bob.settingsSlider.gameObject);
+            bob.OpenPlayerList(true);
+            Game.Run(0.1f, pair);
+            Rect slider = Assert.Single(Drawn(bob, "HorizontalSlider")).where;
+            bob.engine.mouse = new Vector2(slider.x + slider.width * 0.76f, slider.y + slider.height / 2f);
+            bob.engine.mouseHeld = true;
+            Game.Run(0.1f, pair);
+            Assert.Contains("IndividualVolumes = 1001=150", bob.ConfigText());
+        }
+
+        [Fact]
+        public void IconShowsWhileTheMicrophoneRuns()
+        {
+            Game[] pair = Pair();
+            Talk(pair[0], pair[1], Tone(440), 0.5f);
+            GuiCall icon = Assert.Single(Drawn(pair[0], "DrawTexture"));
+            Assert.Equal("PPV_PushToTalk_Mic_Stone", icon.text);
+            Assert.Equal(Screen.width * 0.122f - 15f, icon.where.x, 3);
+            Assert.Equal(Screen.height - 190f, icon.where.y, 3);
+            Assert.Equal(66f, icon.where.width);
+            Assert.Equal(78f, icon.where.height);
+            pair[0].engine.keys.Clear();
+            Game.Run(0.1f, pair);
+            Assert.Empty(Drawn(pair[0], "DrawTexture"));
         }
     }
 }
