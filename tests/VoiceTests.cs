@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Example;
+using PerfectProximityVoice;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -319,6 +320,100 @@ namespace Tests
             pair[0].engine.keys.Clear();
             Game.Run(0.1f, pair);
             Assert.Empty(Drawn(pair[0], "DrawTexture"));
+        }
+
+        [Fact]
+        public void MuteKeyTogglesAllIncomingVoices()
+        {
+            foreach (string config in new[] { "[Voice]\nMuteAllPlayersKey = M\n", "" })
+            {
+                Game[] pair = Pair(config);
+                Game bob = pair[1];
+                bool muting = config != "";
+                bob.engine.keys.Add(KeyCode.M);
+                Talk(pair[0], bob, Tone(440), 1f);
+                Assert.Equal(muting, bob.log.ToString().Contains("All incoming player voices muted."));
+                Assert.Equal(muting ? 0f : 1f, Speakers(bob)[0].volume);
+                bob.engine.keys.Remove(KeyCode.M);
+                Game.Run(0.1f, pair);
+                bob.engine.keys.Add(KeyCode.M);
+                Game.Run(0.1f, pair);
+                Assert.Equal(muting, bob.log.ToString().Contains("All incoming player voices unmuted."));
+                Assert.Equal(1f, Speakers(bob)[0].volume);
+            }
+        }
+
+        [Fact]
+        public void AutoPickupMovesToLOnceTheInputManagerExists()
+        {
+            Game[] pair = Pair();
+            Assert.Equal(KeyCode.L, pair[0].input.buttons["AutoPickup"]);
+            Assert.Contains("Vanilla Auto Pickup shortcut reassigned to L", pair[0].log.ToString());
+            Game carol = Start("Carol", 3003);
+            ZInput input = carol.input;
+            carol.input = null;
+            Game.Run(4f, carol);
+            Assert.Equal(KeyCode.V, input.buttons["AutoPickup"]);
+            carol.input = input;
+            Game.Run(3.5f, carol);
+            Assert.Equal(KeyCode.L, input.buttons["AutoPickup"]);
+        }
+
+        [Fact]
+        public void MicrophoneDeviceSettingChoosesTheDevice()
+        {
+            Game[] pair = Pair("", "[Voice]\nMicrophoneDevice = Headset\n");
+            Talk(pair[0], pair[1], Tone(440), 14f);
+            string log = pair[0].log.ToString();
+            Assert.Equal(2, log.Split("Configured microphone not found: Headset").Length);
+            Assert.Equal(3, log.Split("Microphone: Default Microphone").Length);
+            Assert.Empty(pair[0].engine.recordings);
+            Assert.Empty(Speakers(pair[1]));
+            Game.Run(2f, pair);
+            Assert.Equal(2, pair[0].log.ToString().Split("Configured microphone not found").Length - 1);
+
+            pair = Pair("", "[Voice]\nMicrophoneDevice = usb headset\n");
+            Game alice = pair[0];
+            alice.engine.microphones.Add(new MicrophoneDevice { name = "USB Headset", sound = Tone(660) });
+            Talk(alice, pair[1], Tone(440), 1f);
+            Assert.Equal(new[] { "USB Headset" }, alice.engine.recordings.Keys);
+            Assert.True(Level(pair[1].heard, 660) > 0.1);
+            alice.MakeCurrent();
+            alice.pluginObject.GetComponent<Plugin>().Config.Bind("Voice", "MicrophoneDevice", "", "").Value =
+                "Default Microphone";
+            Assert.Empty(alice.engine.recordings);
+            Game.Run(0.02f, pair);
+            Assert.Equal(new[] { "Default Microphone" }, alice.engine.recordings.Keys);
+            Game.Run(1f, pair);
+            Assert.True(Level(pair[1].heard, 440) > 0.1);
+        }
+
+        [Fact]
+        public void DestroyingThePluginCleansUp()
+        {
+            Game[] pair = Pair();
+            Game bob = pair[1];
+            bob.OpenPlayerList(true);
+            bob.engine.keys.Add(KeyCode.V);
+            Talk(pair[0], bob, Tone(440), 1f);
+            AudioSource speaker = Speakers(bob)[0];
+            Canvas canvas = null;
+            Texture2D icon = null;
+            foreach (UnityEngine.Object item in bob.engine.objects)
+            {
+                if (item.name == "PerfectProximityVoice_PlayerControls" && item is Canvas)
+                    canvas = (Canvas)item;
+                if (item.name == "PPV_PushToTalk_Mic_Stone")
+                    icon = (Texture2D)item;
+            }
+            Assert.True(canvas && icon);
+            Assert.Single(bob.engine.recordings);
+            bob.MakeCurrent();
+            UnityEngine.Object.Destroy(bob.pluginObject);
+            Assert.False(speaker.gameObject);
+            Assert.False(canvas.gameObject);
+            Assert.False(icon);
+            Assert.Empty(bob.engine.recordings);
         }
     }
 }

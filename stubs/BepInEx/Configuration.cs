@@ -32,10 +32,14 @@ namespace BepInEx.Configuration
         }
 
         /// <summary>
-        /// Returns the file's value when it has one, else the default, and saves the file.
+        /// Returns the entry already bound under the section and key, or a new one holding the
+        /// file's value when it has one, else the default; a new entry saves the file.
         /// </summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
+            foreach (ConfigEntryBase bound in entries)
+                if (bound.section == section && bound.key == key)
+                    return (ConfigEntry<T>)bound;
             string text;
             T value = defaultValue;
             if (stored.TryGetValue(section + "." + key, out text))
