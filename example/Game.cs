@@ -124,7 +124,7 @@ namespace Example
         /// </summary>
         public void StartPlugin()
         {
-            Run(() =>
+            AsThisClient(() =>
             {
                 Paths.ConfigPath = configFolder;
                 pluginObject = new GameObject("BepInEx_Manager");
@@ -162,7 +162,7 @@ namespace Example
         /// </summary>
         public void Frame()
         {
-            Run(() =>
+            AsThisClient(() =>
             {
                 rpc.Deliver();
                 SendToAll("Update");
@@ -205,7 +205,7 @@ namespace Example
         /// <summary>
         /// Runs an action as this client, with what it logs kept in its log and shown on the console.
         /// </summary>
-        private void Run(Action action)
+        private void AsThisClient(Action action)
         {
             MakeCurrent();
             TextWriter console = Console.Out;

@@ -12,7 +12,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public Collider collider;
-        public float distance;
     }
 
     public class Collider : Behaviour
@@ -43,24 +42,24 @@ namespace UnityEngine
                     (layerMask & 1 << box.gameObject.layer) == 0 ||
                     box.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)
                     continue;
-                float distance;
-                if (Hits(origin, direction, box, maxDistance, out distance))
-                    results[count++] = new RaycastHit { collider = box, distance = distance };
+                if (Hits(origin, direction, box, maxDistance))
+                    results[count++] = new RaycastHit { collider = box };
             }
             return count;
         }
 
         /// <summary>
-        /// Slab test: the ray enters the box at the largest entry distance of the three axes.
+        /// Slab test: the ray hits when its entry into each axis's slab comes before every exit,
+        /// within maxDistance.
         /// </summary>
-        private static bool Hits(Vector3 origin, Vector3 direction, BoxCollider box, float maxDistance, out float near)
+        private static bool Hits(Vector3 origin, Vector3 direction, BoxCollider box, float maxDistance)
         {
             Vector3 centre = box.transform.position;
             float[] start = { origin.x, origin.y, origin.z };
             float[] step = { direction.x, direction.y, direction.z };
             float[] low = { centre.x - box.size.x / 2f, centre.y - box.size.y / 2f, centre.z - box.size.z / 2f };
             float[] high = { centre.x + box.size.x / 2f, centre.y + box.size.y / 2f, centre.z + box.size.z / 2f };
-            near = 0f;
+            float near = 0f;
             float far = maxDistance;
             for (int axis = 0; axis < 3; axis++)
             {
