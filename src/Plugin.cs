@@ -192,8 +192,10 @@ namespace PerfectProximityVoice
                 else if (!obstructionEnabled.Value || !fresh)
                     speaker.SetOcclusion(1f, 22000f);
                 // Final volume = global volume (0..1) × per-player volume (0..2) × occlusion gain.
-                // For example, 1 × 1.5 × 0.58 = 0.87.
+                // For example, 1 × 1.5 × 0.58 = 0.87. A source's volume stops at 1, so any part
+                // above 1 amplifies the incoming samples in Push instead.
                 speaker.source.volume = target * speaker.occlusionGain;
+                speaker.amplification = Mathf.Max(1f, target * speaker.occlusionGain);
                 speaker.source.maxDistance = Mathf.Max(1f, range.Value);
                 speaker.SetDungeonReverb(dungeonReverbActive && caveReverbEnabled.Value,
                     caveReverbLevel.Value, caveReverbDecay.Value);
@@ -1386,8 +1388,9 @@ namespace PerfectProximityVoice
                 }
                 speaker.source.transform.position = p;
                 speaker.lastLocated = Time.unscaledTime;
-                // Gain is clamped to 0.1..24 before the soft limiter inside Push.
-                speaker.Push(data, Mathf.Clamp(voiceGain.Value, 0.1f, 24f));
+                // Gain is clamped to 0.1..24, then raised by any final volume above 1, before the
+                // soft limiter inside Push.
+                speaker.Push(data, Mathf.Clamp(voiceGain.Value, 0.1f, 24f) * speaker.amplification);
             }
             catch (Exception ex) { if (!warned) { Logger.LogWarning("Voice receive failed: " + ex); warned = true; } }
         }
@@ -1639,6 +1642,7 @@ namespace PerfectProximityVoice
             private readonly AudioLowPassFilter occlusionFilter;
             internal float lastLocated;
             internal float occlusionGain = 1f;
+            internal float amplification = 1f;
             private readonly float[] ring;
             private int write, read;
             private float lastReverbLevel = float.NaN;

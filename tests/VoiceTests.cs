@@ -190,6 +190,16 @@ namespace Tests
             Assert.Equal(0.75f, speaker.volume);
             Game.Run(0.3f, pair);
             Assert.Equal(0f, speaker.volume);
+
+            // Above 100% a player sounds louder still, though a source's volume stops at 1.
+            double[] levels = new double[2];
+            for (int i = 0; i < 2; i++)
+            {
+                Game[] other = Pair("[Voice]\nIndividualVolumes = 1001=" + (100 + 100 * i) + "\n");
+                Talk(other[0], other[1], Tone(440), 1f);
+                levels[i] = Level(other[1].heard, 440);
+            }
+            Assert.True(levels[1] > levels[0] * 1.2, levels[0] + " then " + levels[1]);
         }
 
         [Fact]

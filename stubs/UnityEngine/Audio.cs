@@ -76,7 +76,7 @@ namespace UnityEngine
 
     public sealed class AudioSource : Behaviour
     {
-        public float volume = 1f;
+        private float level = 1f;
         public float spatialBlend;
         public float reverbZoneMix = 1f;
         public bool bypassEffects;
@@ -88,6 +88,15 @@ namespace UnityEngine
         public bool loop;
         public AudioClip clip;
         public bool isPlaying;
+
+        /// <summary>
+        /// Holds 0..1; a value outside is clamped, as in the engine.
+        /// </summary>
+        public float volume
+        {
+            get { return level; }
+            set { level = Mathf.Clamp01(value); }
+        }
 
         public void Play()
         {
