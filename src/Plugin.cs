@@ -80,7 +80,7 @@ namespace PerfectProximityVoice
         private Texture2D micIconTexture;
         private Font averiaFont;
         private UnityEngine.Object averiaTmpFont;
-        private object nativeSliderType;
+        private Type nativeSliderType;
         private readonly Dictionary<long, NativeSliderControl> nativeSliders = new Dictionary<long, NativeSliderControl>();
         private Canvas playerControlsCanvas;
         private float nextRegistration;
@@ -1019,10 +1019,9 @@ namespace PerfectProximityVoice
                 return true;
             try
             {
-                Type sliderType = nativeSliderType as Type;
-                if (sliderType == null)
+                if (nativeSliderType == null)
                     return false;
-                UnityEngine.Object[] sliders = Resources.FindObjectsOfTypeAll(sliderType);
+                UnityEngine.Object[] sliders = Resources.FindObjectsOfTypeAll(nativeSliderType);
                 Component source = null;
                 for (int i = 0; i < sliders.Length; i++)
                 {
@@ -1049,7 +1048,7 @@ namespace PerfectProximityVoice
                 GameObject clone = UnityEngine.Object.Instantiate(source.gameObject, playerControlsCanvas.transform, false);
                 clone.name = "PPV_PlayerVolume_" + uid.ToString();
                 clone.SetActive(true);
-                control = new NativeSliderControl(this, uid, clone, sliderType);
+                control = new NativeSliderControl(this, uid, clone, nativeSliderType);
                 nativeSliders[uid] = control;
                 Logger.LogInfo("Created isolated volume slider for player UID " + uid.ToString());
                 return true;
