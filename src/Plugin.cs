@@ -472,8 +472,7 @@ namespace PerfectProximityVoice
         {
             try
             {
-                Type type = typeof(Plugin);
-                using (Stream stream = type.Assembly.GetManifestResourceStream(
+                using (Stream stream = typeof(Plugin).Assembly.GetManifestResourceStream(
                     "PerfectProximityVoice.Assets.voice_mic.png"))
                 {
                     if (stream == null)
@@ -617,8 +616,7 @@ namespace PerfectProximityVoice
             nextPlayerScan = Time.unscaledTime + 3f;
             try
             {
-                Type type = typeof(ZNet);
-                MethodInfo peersMethod = type.GetMethod("GetPeers", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                MethodInfo peersMethod = typeof(ZNet).GetMethod("GetPeers", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 IEnumerable peers = peersMethod == null ? null : peersMethod.Invoke(ZNet.instance, null) as IEnumerable;
                 if (peers == null)
                     return;
@@ -1269,8 +1267,7 @@ namespace PerfectProximityVoice
                 return false;
             try
             {
-                Type type = typeof(ZNet);
-                MethodInfo getUid = type.GetMethod("GetUID", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
+                MethodInfo getUid = typeof(ZNet).GetMethod("GetUID", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 if (getUid != null)
                     return Convert.ToInt64(getUid.Invoke(ZNet.instance, null)) == sender;
             }
